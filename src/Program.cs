@@ -445,7 +445,7 @@ namespace Datapackmaker3D
             
             // Clears the old function files before writing, so only the new printer.mcfunction is
             // left.
-            DirectoryInfo di = new DirectoryInfo(dir + "\\datapacks\\printer\\data\\printer\\functions");
+            DirectoryInfo di = new DirectoryInfo(Path.Combine(dir, "datapacks", "printer", "data", "printer", "functions"));
             foreach (FileInfo file in di.GetFiles())
             {
                 file.Delete();
@@ -453,7 +453,7 @@ namespace Datapackmaker3D
 
 
             System.Text.Encoding enc = new System.Text.UTF8Encoding();
-            StreamWriter sr = new StreamWriter(dir + "\\datapacks\\printer\\data\\printer\\functions\\printer.mcfunction", false, enc);
+            StreamWriter sr = new StreamWriter(Path.Combine(dir, "datapacks", "printer", "data", "printer", "functions", "printer.mcfunction"), false, enc);
 
             int face_cnt = 0;
             Vec[] p = new Vec[3];
@@ -466,7 +466,7 @@ namespace Datapackmaker3D
             {
                 if (model.pMD_Materials[j].filename != "")
                 {
-                    material_I = new Material_Image(model.dir + "\\" + model.pMD_Materials[j].filename);
+                    material_I = new Material_Image(Path.Combine(model.dir, model.pMD_Materials[j].filename));
                     exist_material_I = true;
                 }
                 // Untextured materials take one block for all their faces, chosen from the diffuse
