@@ -453,7 +453,7 @@ namespace Datapackmaker3D
 
 
             System.Text.Encoding enc = new System.Text.UTF8Encoding();
-            StreamWriter sr = new StreamWriter(Path.Combine(dir, "datapacks", "printer", "data", "printer", "functions", "printer.mcfunction"), false, enc);
+            StreamWriter sr = new StreamWriter(Path.Combine(di.FullName, "printer.mcfunction"), false, enc);
 
             int face_cnt = 0;
             Vec[] p = new Vec[3];
