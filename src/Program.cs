@@ -18,8 +18,9 @@ namespace Datapackmaker3D
 
         public Model(string filename)
         {
-            // Any other extension returns early and leaves the arrays null.
-            if (Path.GetExtension(filename) != ".pmd") return;
+            // The extension is compared without case. Any other extension returns early and leaves
+            // the arrays null.
+            if (Path.GetExtension(filename).ToLowerInvariant() != ".pmd") return;
             dir = Path.GetDirectoryName(filename);
 
             using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
@@ -116,9 +117,8 @@ namespace Datapackmaker3D
 
         public Material_Image(string filename)
         {
-            var myImage = Image.FromFile(filename);
-            Bitmap bitmap = new Bitmap(myImage);
-
+            using (var myImage = Image.FromFile(filename))
+            using (Bitmap bitmap = new Bitmap(myImage))
             using (MemoryStream tmp = new MemoryStream())
             {
                 bitmap.Save(tmp, ImageFormat.Bmp);
@@ -130,8 +130,8 @@ namespace Datapackmaker3D
 
         public ARGB Get_Color(UV uv)
         {
-            // UV is capped at 0.999 on load, so u * width stays below width and the pixel index
-            // stays in range for u and v from 0 up to that cap.
+            // UV is kept from 0 to 0.999 on load, so u * width stays below width and the pixel
+            // index stays in range.
             int[] p = new int[] { (int)(uv.u * width), (int)(uv.v * height) };
             // Pixel offset in the BMP bytes: a 54-byte header, then 4 bytes per pixel, rows stored
             // bottom-up, so row v is flipped. For a 10x10 image and p = (2, 3), start = 54 + 8 +
@@ -185,10 +185,10 @@ namespace Datapackmaker3D
 
         public UV(byte[] bytes) 
         {
-            // The cap at 0.999 keeps texture lookups inside the image when a UV is 1.0. Negative
-            // values are not raised.
-            u = Math.Min(0.999f, BitConverter.ToSingle(bytes, 0));
-            v = Math.Min(0.999f, BitConverter.ToSingle(bytes, 4));
+            // The cap at 0.999 keeps texture lookups inside the image when a UV is 1.0, and
+            // negative values are raised to 0.
+            u = Math.Max(0f, Math.Min(0.999f, BitConverter.ToSingle(bytes, 0)));
+            v = Math.Max(0f, Math.Min(0.999f, BitConverter.ToSingle(bytes, 4)));
         }
 
         public UV(float u, float v)
@@ -304,6 +304,9 @@ namespace Datapackmaker3D
             {
                 // Names are decoded as Shift-JIS, so the code page must be available at run time.
                 this.filename = System.Text.Encoding.GetEncoding("shift_jis").GetString(Cut(filename, 0, start));
+                // A name that is only a sphere map (.sph or .spa) is no texture, so it is dropped.
+                string ext = Path.GetExtension(this.filename).ToLowerInvariant();
+                if (ext == ".sph" || ext == ".spa") this.filename = "";
             }
 
         }
@@ -466,7 +469,8 @@ namespace Datapackmaker3D
             {
                 if (model.pMD_Materials[j].filename != "")
                 {
-                    material_I = new Material_Image(Path.Combine(model.dir, model.pMD_Materials[j].filename));
+                    // A texture in a subfolder is named with a backslash, which is no separator outside Windows.
+                    material_I = new Material_Image(Path.Combine(model.dir, model.pMD_Materials[j].filename.Replace('\\', Path.DirectorySeparatorChar)));
                     exist_material_I = true;
                 }
                 // Untextured materials take one block for all their faces, chosen from the diffuse

@@ -12,11 +12,11 @@ namespace Datapackmaker3D.Tests
 {
     public class ProgramTests
     {
-        private static readonly string Textured = "色.png*sphere.sph";
+        private static readonly string Textured = "tex\\色.png*a.sph";
 
         /// <summary>
         /// Writes a .pmd into a new folder: one triangle a material, the k-th at z = k, with
-        /// corners (0, -2), (10, -2), (0, 20) and UVs (0, 0), (1, 0), (0, 1).
+        /// corners (0, -2), (10, -2), (0, 20) and UVs (0, -1), (1, 0), (0, 1).
         /// </summary>
         private static string Write_Pmd(string name, params Tuple<float[], string>[] materials)
         {
@@ -28,7 +28,7 @@ namespace Datapackmaker3D.Tests
             w.Write(1f);
             w.Write(new byte[276]);
             w.Write(materials.Length * 3);
-            float[,] corners = { { 0, -2, 0, 0 }, { 10, -2, 1, 0 }, { 0, 20, 0, 1 } };
+            float[,] corners = { { 0, -2, 0, -1 }, { 10, -2, 1, 0 }, { 0, 20, 0, 1 } };
             for (int k = 0; k < materials.Length; k++)
             {
                 for (int c = 0; c < 3; c++)
@@ -74,8 +74,9 @@ namespace Datapackmaker3D.Tests
         [Fact]
         public void Converts_a_model_into_the_printer_function()
         {
-            string model = Write_Pmd("model.pmd", Mat(134, 31, 32), Mat(255, 255, 255, Textured), Mat(42, 44, 139));
-            Write_Image(Path.Combine(Path.GetDirectoryName(model), "色.png"), new Color[,]
+            string model = Write_Pmd("model.pmd", Mat(134, 31, 32), Mat(255, 255, 255, Textured), Mat(42, 44, 139, "sphere.sph"));
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(model), "tex"));
+            Write_Image(Path.Combine(Path.GetDirectoryName(model), "tex", "色.png"), new Color[,]
             {
                 { Color.FromArgb(69, 86, 36), Color.FromArgb(225, 164, 20) },
                 { Color.FromArgb(235, 240, 248), Color.FromArgb(235, 240, 248) }
@@ -126,7 +127,7 @@ namespace Datapackmaker3D.Tests
             Assert.Equal(new float[] { 0.2f, 0.4f, 0.6f, 1f }, new[] { material.material.face.r, material.material.face.g, material.material.face.b, material.material.face.a });
             Assert.Equal(new float[] { 0.3f, 0.6f, 0 }, new[] { material.material.spe.b, material.material.emi.b, material.material.emi.a });
             Assert.Equal(3, material.count);
-            Assert.Equal(new[] { "", "色.png", "tex.bmp" }, model.pMD_Materials.Select(m => m.filename));
+            Assert.Equal(new[] { "", "tex\\色.png", "tex.bmp" }, model.pMD_Materials.Select(m => m.filename));
         }
 
         [Fact]
