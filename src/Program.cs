@@ -117,8 +117,8 @@ namespace Datapackmaker3D
 
         public Material_Image(string filename)
         {
-            using (var myImage = Image.FromFile(filename))
-            using (Bitmap bitmap = new Bitmap(myImage))
+            using (var image = Image.FromFile(filename))
+            using (Bitmap bitmap = new Bitmap(image))
             using (MemoryStream tmp = new MemoryStream())
             {
                 bitmap.Save(tmp, ImageFormat.Bmp);
@@ -456,14 +456,14 @@ namespace Datapackmaker3D
 
 
             System.Text.Encoding enc = new System.Text.UTF8Encoding();
-            StreamWriter sr = new StreamWriter(Path.Combine(di.FullName, "printer.mcfunction"), false, enc);
+            StreamWriter sw = new StreamWriter(Path.Combine(di.FullName, "printer.mcfunction"), false, enc);
 
             int face_cnt = 0;
             Vec[] p = new Vec[3];
             UV[] uv = new UV[3];
             Material_Image material_I = null;
             bool exist_material_I = false;
-            int C = 0;
+            int block = 0;
             
             for (int j = 0; j < model.pMD_Materials.Length; j++)
             {
@@ -477,7 +477,7 @@ namespace Datapackmaker3D
                 // colour.
                 if (!exist_material_I)
                 {
-                    C = Best_Color(model.pMD_Materials[j].material.face);
+                    block = Best_Color(model.pMD_Materials[j].material.face);
                 }
 
                 // count is the number of face indices for this material, so faces run three
@@ -510,11 +510,11 @@ namespace Datapackmaker3D
                             // Point on the triangle: p[0] plus s and r times the two edge vectors
                             // that were made relative to p[0].
                             Vec n = p[1] * s + p[2] * r + p[0];
-                            if (exist_material_I) { C = Best_Color(material_I.Get_Color(uv[1] * s + uv[2] * r + uv[0])); }
+                            if (exist_material_I) { block = Best_Color(material_I.Get_Color(uv[1] * s + uv[2] * r + uv[0])); }
                             // Every axis is scaled by mcsize / max, so the model's top y maps to
                             // about mcsize blocks. y is shifted by min so the lowest vertex sits
                             // at BOTTOM, and x is negated.
-                            sr.WriteLine("setblock " + (int)(-n.x * SCALE / model.max * mcsize) + " " + (int)((n.y - model.min) * SCALE / model.max * mcsize + BOTTOM) + " " + (int)(n.z * SCALE / model.max * mcsize) + " minecraft:" + block_name[C]);
+                            sw.WriteLine("setblock " + (int)(-n.x * SCALE / model.max * mcsize) + " " + (int)((n.y - model.min) * SCALE / model.max * mcsize + BOTTOM) + " " + (int)(n.z * SCALE / model.max * mcsize) + " minecraft:" + block_name[block]);
                             r += t;
                         } while (r < 1f - s);
 
@@ -529,27 +529,27 @@ namespace Datapackmaker3D
                 face_cnt += model.pMD_Materials[j].count;
             }
 
-            sr.Close();
+            sw.Close();
             Console.WriteLine("end");
             Console.Read();
         }
 
-        private static double TT(double x, double y, double z) { return Math.Sqrt(x * x + y * y + z * z); }
+        private static double Length(double x, double y, double z) { return Math.Sqrt(x * x + y * y + z * z); }
         private static int Best_Color(ARGB color)
         {
             int Block = 0;
             // 9999 is far above any possible distance, so the first entry always wins the first
             // compare.
-            double ret = 9999;
+            double min_distance = 9999;
             for (int i = 0; i < block_name.Length; i++)
             {
                 // Palette bytes are divided by 256 while the texture colour is divided by 255, so
                 // both sit near 0 to 1. The distance is plain Euclidean RGB.
-                double t = TT(color.r - (double)color_val[i, 0] / 256, color.g - (double)color_val[i, 1] / 256, color.b - (double)color_val[i, 2] / 256);
+                double t = Length(color.r - (double)color_val[i, 0] / 256, color.g - (double)color_val[i, 1] / 256, color.b - (double)color_val[i, 2] / 256);
                 // The strict compare keeps the first entry on a tie.
-                if(ret > t)
+                if(min_distance > t)
                 {
-                    ret = t;
+                    min_distance = t;
                     Block = i;
                 }
             }
