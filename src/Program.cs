@@ -455,8 +455,7 @@ namespace Datapackmaker3D
             }
 
 
-            System.Text.Encoding enc = new System.Text.UTF8Encoding();
-            StreamWriter sw = new StreamWriter(Path.Combine(di.FullName, "printer.mcfunction"), false, enc);
+            StreamWriter sw = new StreamWriter(Path.Combine(di.FullName, "printer.mcfunction"), false, new System.Text.UTF8Encoding());
 
             int face_cnt = 0;
             Vec[] p = new Vec[3];
@@ -506,7 +505,7 @@ namespace Datapackmaker3D
                             // Clamps r so that s + r never passes 1 and the sample stays inside
                             // the triangle. The do-while still writes one block on the final edge
                             // point.
-                            if (r >= 1f - s) { r = 1f - s; };
+                            if (r >= 1f - s) { r = 1f - s; }
                             // Point on the triangle: p[0] plus s and r times the two edge vectors
                             // that were made relative to p[0].
                             Vec n = p[1] * s + p[2] * r + p[0];
